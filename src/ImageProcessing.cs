@@ -57,8 +57,8 @@ public class ImageProcessing : IDisposable
 
         if (!isMaintainTransparency)
         {
-            image.Alpha(AlphaOption.Remove);  // 透明度を削除
             image.BackgroundColor = new MagickColor("white");
+            image.Alpha(AlphaOption.Remove);  // 透明度を削除
         }
 
         // Copied into a new Bitmap so this instance owns pixels that outlive the MagickImage
@@ -255,9 +255,7 @@ public class ImageProcessing : IDisposable
                     tempProcessor.Save(stream, format, 0);
                 }
 
-                // Integer division rounds the size down, so a 100 KB target accepts up to 103,423
-                // bytes.
-                if (stream.Length / 1024 <= targetSizeKB)
+                if (stream.Length <= targetSizeKB * 1024L)
                 {
                     bestLargerRatio = bestRatio;
                     minRatio = bestRatio;

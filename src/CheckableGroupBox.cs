@@ -31,7 +31,6 @@ public class CheckableGroupBox : GroupBox
             if (checkbox.Checked != value)
             {
                 checkbox.Checked = value;
-                CheckedChanged?.Invoke(this, EventArgs.Empty);  // 値変更時のみイベント発火
             }
         }
     }

@@ -91,8 +91,11 @@ public class FormTests : IClassFixture<TestImages>
         var box = Find<CheckableGroupBox>(form, "targetSizeGroupBox");
         var kilobytes = Find<NumericUpDown>(form, "targetSizeNumericUpDown");
         Assert.False(kilobytes.Enabled);
+        int raised = 0;
+        box.CheckedChanged += (sender, e) => raised++;
         box.Checked = true;
         Assert.True(kilobytes.Enabled);
+        Assert.Equal(1, raised);
         box.Checked = false;
         Assert.False(kilobytes.Enabled);
     }

@@ -173,6 +173,8 @@ public class ImageProcessing : IDisposable
         encoder.Initialize(outputStream.AsCOMStream(), WIC.WICBitmapEncoderCacheOption.WICBitmapEncoderNoCache);
 
         var frame = encoder.CreateNewFrame(out var propertyBag);
+        propertyBag["ImageQuality"] = quality / 100f;
+        propertyBag["Lossless"] = isLossless;
 
         frame.Initialize(propertyBag);
 
@@ -195,13 +197,7 @@ public class ImageProcessing : IDisposable
         // The frame has to be committed before the encoder.
         frame.Commit();
 
-        try
-        {
-            encoder.Commit();
-        }
-        catch (Exception)
-        {
-        }
+        encoder.Commit();
     }
 
     /// <summary>

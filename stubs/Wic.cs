@@ -56,7 +56,10 @@ public class WICBitmapEncoder
 
     public void Initialize(Stream output, WICBitmapEncoderCacheOption cacheOption) => _output = output;
 
-    /// <summary>The property bag holds encoder options; none set means heif-enc's defaults.</summary>
+    /// <summary>
+    /// The property bag holds encoder options: ImageQuality from 0 to 1 and Lossless. None set means
+    /// heif-enc's defaults.
+    /// </summary>
     public WICBitmapFrameEncode CreateNewFrame(out IDictionary<string, object> propertyBag)
     {
         propertyBag = new Dictionary<string, object>();
@@ -71,12 +74,11 @@ public class WICBitmapFrameEncode
 {
     private readonly Stream _output;
     private Bitmap _source;
+    private IDictionary<string, object> _options;
 
     public WICBitmapFrameEncode(Stream output) => _output = output;
 
-    public void Initialize(IDictionary<string, object> propertyBag)
-    {
-    }
+    public void Initialize(IDictionary<string, object> propertyBag) => _options = propertyBag;
 
     /// <summary>
     /// The source is copied, as its decoder's stream may close before Commit. A null rect, the
@@ -94,7 +96,11 @@ public class WICBitmapFrameEncode
         try
         {
             _source.Save(input, System.Drawing.Imaging.ImageFormat.Png);
-            var startInfo = new ProcessStartInfo("heif-enc", $"\"{input}\" -o \"{output}\"")
+            // Lossless needs full chroma and RGB samples as well as -L, or colours still change.
+            string options = _options.TryGetValue("Lossless", out object lossless) && (bool)lossless
+                ? "-L -p chroma=444 --matrix_coefficients=0"
+                : _options.TryGetValue("ImageQuality", out object quality) ? $"-q {Math.Round((float)quality * 100)}" : "";
+            var startInfo = new ProcessStartInfo("heif-enc", $"{options} \"{input}\" -o \"{output}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

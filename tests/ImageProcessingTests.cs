@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using ImageMagick;
+using ImageMagick.Factories;
 using Xunit;
 
 public class ImageProcessingTests : IClassFixture<TestImages>
@@ -64,16 +65,28 @@ public class ImageProcessingTests : IClassFixture<TestImages>
     }
 
     [Fact]
-    public void HeicIsWrittenAtTheSameSizeAndQualityIsBounded()
+    public void HeicIsWrittenAtTheSameSizeWithItsQualityOrLosslessAndQualityIsBounded()
     {
         using var bitmap = TestImages.NoisyBitmap(40, 30);
         using var image = new ImageProcessing(bitmap);
-        using var stream = new MemoryStream();
-        image.Save(stream, ImageProcessing.ImageFormat.HeicLossy);
-        using var saved = new MagickImage(stream.ToArray());
+        using var saved = SavedHeic(image, ImageProcessing.ImageFormat.HeicLossy, 90);
         Assert.Equal(MagickFormat.Heic, saved.Format);
         Assert.Equal((40u, 30u), (saved.Width, saved.Height));
 
+        using var source = new MagickFactory().Image.Create(bitmap);
+        double lossy = saved.Compare(source, ErrorMetric.RootMeanSquared);
+        using var low = SavedHeic(image, ImageProcessing.ImageFormat.HeicLossy, 10);
+        using var lossless = SavedHeic(image, ImageProcessing.ImageFormat.HeicLossless, 0);
+        Assert.True(low.Compare(source, ErrorMetric.RootMeanSquared) > lossy);
+        Assert.True(lossless.Compare(source, ErrorMetric.RootMeanSquared) < lossy);
+
         Assert.Throws<ArgumentOutOfRangeException>(() => image.Save(new MemoryStream(), ImageProcessing.ImageFormat.HeicLossy, 101));
+    }
+
+    private static MagickImage SavedHeic(ImageProcessing image, ImageProcessing.ImageFormat format, uint quality)
+    {
+        using var stream = new MemoryStream();
+        image.Save(stream, format, quality);
+        return new MagickImage(stream.ToArray());
     }
 }

@@ -63,7 +63,8 @@ public class ImageProcessing : IDisposable
 
         // Copied into a new Bitmap so this instance owns pixels that outlive the MagickImage
         // disposed at the end of the using.
-        _bitmap = new Bitmap(image.ToBitmap());
+        using var converted = image.ToBitmap();
+        _bitmap = new Bitmap(converted);
     }
 
     public ImageProcessing(Bitmap bmp)
@@ -117,7 +118,8 @@ public class ImageProcessing : IDisposable
     }
     private void SaveWithMagick(Stream outputStream, ImageFormat format, uint quality)
     {
-        using var image = new MagickImage(new MagickFactory().Image.Create(_bitmap));
+        using var source = new MagickFactory().Image.Create(_bitmap);
+        using var image = new MagickImage(source);
         image.Quality = quality;
 
         MagickFormat magickFormat;

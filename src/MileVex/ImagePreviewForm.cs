@@ -106,6 +106,14 @@ public class ImagePreviewForm : Form
         return adjustedLocation;
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        // The PictureBox does not dispose its image, so the last preview is released here.
+        if (disposing)
+            previewBox.Image?.Dispose();
+        base.Dispose(disposing);
+    }
+
     // CS_DROPSHADOW スタイルを設定
     protected override CreateParams CreateParams
     {

@@ -112,9 +112,10 @@ public static class DarkModeUtility
         }
         else
         {
-            button.BackColor = SystemColors.ButtonHighlight;
+            button.BackColor = SystemColors.Control;
             button.ForeColor = SystemColors.ControlText;
             button.FlatStyle = FlatStyle.Standard;
+            button.UseVisualStyleBackColor = true;
         }
     }
 

@@ -235,8 +235,8 @@ public class ImageProcessing : IDisposable
     {
         double minRatio = 0.1;  // 最小縮小率を0.1に設定
         double maxRatio = 1.0;
-        double bestRatio = maxRatio;
-        double bestLargerRatio = minRatio;
+        double trialRatio = maxRatio;
+        double largestFittingRatio = minRatio;
         int iterationLimit = 8;
         double convergenceThreshold = 0.05;
 
@@ -244,8 +244,8 @@ public class ImageProcessing : IDisposable
         {
             using (var stream = new SizeCalculatingStream())
             {
-                int newWidth = (int)(_bitmap.Width * bestRatio);
-                int newHeight = (int)(_bitmap.Height * bestRatio);
+                int newWidth = (int)(_bitmap.Width * trialRatio);
+                int newHeight = (int)(_bitmap.Height * trialRatio);
 
                 using (var tempProcessor = FromBitmap(_bitmap))
                 {
@@ -255,14 +255,14 @@ public class ImageProcessing : IDisposable
 
                 if (stream.Length <= targetSizeKB * 1024L)
                 {
-                    bestLargerRatio = bestRatio;
-                    minRatio = bestRatio;
-                    bestRatio = (bestRatio + maxRatio) / 2;
+                    largestFittingRatio = trialRatio;
+                    minRatio = trialRatio;
+                    trialRatio = (trialRatio + maxRatio) / 2;
                 }
                 else
                 {
-                    maxRatio = bestRatio;
-                    bestRatio = (minRatio + bestRatio) / 2;
+                    maxRatio = trialRatio;
+                    trialRatio = (minRatio + trialRatio) / 2;
                 }
 
                 if (maxRatio - minRatio < convergenceThreshold)
@@ -270,7 +270,7 @@ public class ImageProcessing : IDisposable
             }
         }
 
-        return bestLargerRatio;
+        return largestFittingRatio;
     }
 
     public void Dispose()

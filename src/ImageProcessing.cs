@@ -422,9 +422,9 @@ public class ImageProcessing : IDisposable
         decimal size = bytes;
         // The loop steps up a unit while size/1024 rounds to at least 1. Decimal rounding goes to
         // even, so 512 bytes shows as "512.0B" but 513 bytes shows as "0.5KB".
-        while (Math.Round(size / (decimal)1024) >= 1)
+        while (Math.Round(size / 1024) >= 1)
         {
-            size /= (decimal)1024;
+            size /= 1024;
             order++;
         }
         return string.Format("{0:n1}{1}", size, sizes[order]);

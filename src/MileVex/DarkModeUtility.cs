@@ -52,14 +52,14 @@ public static class DarkModeUtility
             ApplyComboBoxColors(comboBox, isDarkMode);
         }
         // ラベルの場合
-        else if (control is Label)
+        else if (control is Label label)
         {
-            ApplyLabelColors(control as Label, isDarkMode);
+            ApplyLabelColors(label, isDarkMode);
         }
         // パネルの場合
-        else if (control is Panel)
+        else if (control is Panel panel)
         {
-            ApplyPanelColors(control as Panel, isDarkMode);
+            ApplyPanelColors(panel, isDarkMode);
         }
         // GroupBoxの場合
         else if (control is GroupBox groupBox)

@@ -191,9 +191,7 @@ public class ImageProcessing : IDisposable
                 memoryStream,
                 WIC.WICDecodeOptions.WICDecodeMetadataCacheOnDemand);
 
-            WIC.IWICBitmapFrameDecode bitmapRef = decoder.GetFrame(0);
-
-            frame.WriteSource(bitmapRef, null);
+            frame.WriteSource(decoder.GetFrame(0), null);
         }
 
         // The frame has to be committed before the encoder.

@@ -82,8 +82,7 @@ public class ImagePreviewForm : Form
         );
 
         // フォームの位置を画面内に収まるように調整
-        Point adjustedLocation = AdjustLocationToScreen(location);
-        this.Location = adjustedLocation;
+        this.Location = AdjustLocationToScreen(location);
 
         if (!this.Visible)
             this.Show();

@@ -167,12 +167,12 @@ public class ImageProcessing : IDisposable
             throw new ArgumentOutOfRangeException(nameof(quality), "Quality must be between 0 and 100");
         }
 
-        var factory = new WIC.WICImagingFactory();
-        var encoder = factory.CreateEncoder(WIC.ContainerFormat.Heif);
+        var factory = new WICImagingFactory();
+        var encoder = factory.CreateEncoder(ContainerFormat.Heif);
 
         // The encoder writes straight into the caller's stream, which must stay open until the
         // encoder commits.
-        encoder.Initialize(outputStream.AsCOMStream(), WIC.WICBitmapEncoderCacheOption.WICBitmapEncoderNoCache);
+        encoder.Initialize(outputStream.AsCOMStream(), WICBitmapEncoderCacheOption.WICBitmapEncoderNoCache);
 
         var frame = encoder.CreateNewFrame(out var propertyBag);
         propertyBag["ImageQuality"] = quality / 100f;
@@ -187,9 +187,9 @@ public class ImageProcessing : IDisposable
             _bitmap.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Bmp);
             memoryStream.Position = 0;
 
-            WIC.IWICBitmapDecoder decoder = factory.CreateDecoderFromStream(
+            IWICBitmapDecoder decoder = factory.CreateDecoderFromStream(
                 memoryStream,
-                WIC.WICDecodeOptions.WICDecodeMetadataCacheOnDemand);
+                WICDecodeOptions.WICDecodeMetadataCacheOnDemand);
 
             frame.WriteSource(decoder.GetFrame(0), null);
         }
@@ -380,7 +380,7 @@ public class ImageProcessing : IDisposable
                 Bitmap preview = new Bitmap(previewWidth, previewHeight);
                 using (Graphics g = Graphics.FromImage(preview))
                 {
-                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                    g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                     g.DrawImage(imageProcessor._bitmap, 0, 0, previewWidth, previewHeight);
                 }
 
